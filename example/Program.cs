@@ -17,8 +17,8 @@ public static class Host
     public static SpectatorModMain Mod;
     public static Camera MainCamera;
 
-    // A new scene of a main camera, the local player's rig with its two controllers, and a rig for each
-    // player named, the n-th with its head bone at x = 10·n, y = 1.7; then the mod is loaded.
+    // A new scene of a main camera, the local player's two controllers, and a rig for the local player
+    // and for each player named, the n-th with its head bone at x = 10·n, y = 1.7; then the mod is loaded.
     public static void Start(params string[] players)
     {
         foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>()) UnityEngine.Object.Destroy(t.gameObject);
@@ -27,15 +27,15 @@ public static class Host
 
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         MainCamera = cam.AddComponent<Camera>();
-        var local = new GameObject("LocalPlayer");
-        Player.RigManager = local.AddComponent<RigManager>();
         Player.LeftController = new GameObject("LeftController").AddComponent<BaseController>();
         Player.RightController = new GameObject("RightController").AddComponent<BaseController>();
 
-        for (int n = 1; n <= players.Length; n++)
+        for (int n = 0; n <= players.Length; n++)
         {
-            var rig = new GameObject(players[n - 1]).AddComponent<RigManager>();
-            var head = new GameObject(players[n - 1] + " Head");
+            string name = n == 0 ? "LocalPlayer" : players[n - 1];
+            var rig = new GameObject(name).AddComponent<RigManager>();
+            if (n == 0) Player.RigManager = rig;
+            var head = new GameObject(name + " Head");
             head.transform.position = new Vector3(10f * n, 1.7f, 0f);
             rig.avatar = rig.gameObject.AddComponent<Il2CppSLZ.VRMK.Avatar>();
             rig.avatar.animator = rig.gameObject.AddComponent<Animator>();
