@@ -8,10 +8,7 @@ using UnityEngine;
 
 namespace BoneLib
 {
-    public class LevelInfo
-    {
-        public string title;
-    }
+    public class LevelInfo { }
 
     public static class Hooking
     {
@@ -34,7 +31,6 @@ namespace BoneLib.BoneMenu
     public class Element
     {
         public string ElementName;
-        public Color ElementColor;
 
         // A press of the element in the menu; a float element steps by step increments.
         public virtual void Press(int step = 1) { }
@@ -76,27 +72,26 @@ namespace BoneLib.BoneMenu
 
     public class Page : Element
     {
-        public static Page Root { get; } = new Page { ElementName = "Root", ElementColor = Color.white };
+        public static Page Root { get; } = new Page { ElementName = "Root" };
 
         public readonly List<Element> Elements = new List<Element>();
 
-        private T Add<T>(T element, string name, Color color) where T : Element
+        private T Add<T>(T element, string name) where T : Element
         {
             element.ElementName = name;
-            element.ElementColor = color;
             Elements.Add(element);
             return element;
         }
 
-        public Page CreatePage(string name, Color color) => Add(new Page(), name, color);
+        public Page CreatePage(string name, Color color) => Add(new Page(), name);
 
         public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback) =>
-            Add(new BoolElement { Value = startingValue, Callback = callback }, name, color);
+            Add(new BoolElement { Value = startingValue, Callback = callback }, name);
 
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) =>
-            Add(new EnumElement { Value = startingValue, Callback = callback }, name, color);
+            Add(new EnumElement { Value = startingValue, Callback = callback }, name);
 
         public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float min, float max, Action<float> callback) =>
-            Add(new FloatElement { Value = startingValue, Increment = increment, Min = min, Max = max, Callback = callback }, name, color);
+            Add(new FloatElement { Value = startingValue, Increment = increment, Min = min, Max = max, Callback = callback }, name);
     }
 }

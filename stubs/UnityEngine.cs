@@ -126,7 +126,7 @@ namespace UnityEngine
         }
     }
 
-    public enum HumanBodyBones { Hips, Head }
+    public enum HumanBodyBones { Head }
 
     public class Animator : Behaviour
     {
@@ -165,11 +165,10 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader;
         public Texture mainTexture;
         public Color color = Color.white;
         public int renderQueue = 2000;
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
     }
 
     public enum TextureFormat { RGBA32 }
