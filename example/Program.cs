@@ -16,6 +16,8 @@ public static class Host
 {
     public static SpectatorModMain Mod;
     public static Camera MainCamera;
+    public static Camera SpectatorCamera =>
+        UnityEngine.Object.FindObjectsOfType<Camera>().SingleOrDefault(c => c.gameObject.name == "SpectatorCamera_VR");
 
     // A new scene of a main camera, the local player's two controllers, and a rig for the local player
     // and for each player named, the n-th with its head bone at x = 10·n, y = 1.7; then the mod is loaded.
@@ -69,7 +71,7 @@ public static class Host
         Player.RightController.ThumbStick = new Vector2(0f, words.Contains("RS") ? 1f : 0f);
         Mod.OnUpdate();
 
-        Camera spec = UnityEngine.Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.name == "SpectatorCamera_VR");
+        Camera spec = SpectatorCamera;
         MeshRenderer noise = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().FirstOrDefault();
         string seen = spec == null ? "main camera" : $"camera at {spec.transform.position}";
         if (noise != null) seen += $", noise {(noise.enabled ? "shown" : "hidden")}, alpha {noise.sharedMaterial.color.a:0.00}";

@@ -36,6 +36,8 @@ namespace MelonLoader
     {
         private readonly string _identifier;
         private readonly Dictionary<string, Func<object>> _entries = new Dictionary<string, Func<object>>();
+        // The file as it was when the category was made, read once for all its entries.
+        private readonly TomlDocument _saved = MelonPreferences.Load();
 
         internal MelonPreferences_Category(string identifier) { _identifier = identifier; }
 
@@ -43,8 +45,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T defaultValue, string displayName = null)
         {
             var entry = new MelonPreferences_Entry<T> { Value = defaultValue };
-            TomlDocument doc = MelonPreferences.Load();
-            if (doc.ContainsKey(_identifier) && doc.GetSubTable(_identifier).TryGetValue(identifier, out TomlValue saved))
+            if (_saved.ContainsKey(_identifier) && _saved.GetSubTable(_identifier).TryGetValue(identifier, out TomlValue saved))
                 entry.Value = TomletMain.To<T>(saved);
             _entries[identifier] = () => entry.Value;
             return entry;

@@ -48,7 +48,7 @@ public class SpectatorTests
     public void KStartsAtTheFirstPlayersHeadInPlaceOfTheMainCamera()
     {
         Assert.Equal($"0.1s  {AtAlice}, noise shown, alpha 0.16", Host.Frame("K"));
-        Assert.Equal(100f, Find<Camera>().Single(c => c.gameObject.name == "SpectatorCamera_VR").depth);
+        Assert.Equal(100f, Host.SpectatorCamera.depth);
         Assert.False(Host.MainCamera.enabled);
     }
 
@@ -96,7 +96,7 @@ public class SpectatorTests
         head.rotation = new Quaternion(0f, 0.70710677f, 0f, 0.70710677f);
 
         Assert.Contains("camera at (5.14, 2.10, 0.00)", Host.Frame(""));
-        Assert.Equal(head.rotation, Find<Camera>().Single(c => !c.gameObject.tag.Equals("MainCamera")).transform.rotation);
+        Assert.Equal(head.rotation, Host.SpectatorCamera.transform.rotation);
     }
 
     [Fact]
