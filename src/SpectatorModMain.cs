@@ -482,9 +482,10 @@ namespace SpectatorMod
 
         private void DestroyHud()
         {
-            // The texture is destroyed on its own, because destroying the HUD object does not free
-            // assets made with new.
+            // The texture and the material are destroyed on their own, because destroying the HUD
+            // object does not free assets made with new.
             if (_noiseTex != null) { Object.Destroy(_noiseTex); _noiseTex = null; }
+            if (_noiseRenderer != null && _noiseRenderer.sharedMaterial != null) Object.Destroy(_noiseRenderer.sharedMaterial);
 
             if (_hudRoot != null) { Object.Destroy(_hudRoot); _hudRoot = null; }
             _noiseRenderer = null;

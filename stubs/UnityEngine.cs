@@ -13,12 +13,15 @@ namespace UnityEngine
         private static readonly List<GameObject> _scene = new List<GameObject>();
 
         public string name;
+        // Set once Destroy has been called on this object.
+        public bool destroyed { get; private set; }
 
         internal static void Add(GameObject go) => _scene.Add(go);
 
-        // Destroying a GameObject removes its children with it; other objects have nothing to free here.
+        // Destroying a GameObject removes its children with it; other objects are only marked destroyed.
         public static void Destroy(Object obj)
         {
+            obj.destroyed = true;
             if (obj is GameObject go) _scene.RemoveAll(g => g.transform.IsChildOf(go.transform));
         }
 

@@ -118,9 +118,11 @@ public class SpectatorTests
     public void MovingOnTheChosenSideEndsSpectatingAndBringsBackTheMainCamera(string move, bool ends)
     {
         Host.Frame("K");
+        Material material = Find<MeshRenderer>().Single().sharedMaterial;
         Assert.Equal(ends, Host.Frame(move).EndsWith("main camera"));
         Assert.Equal(ends, Host.MainCamera.enabled);
         Assert.Equal(ends, Find<MeshRenderer>().Length == 0);
+        Assert.Equal(ends, material.destroyed);
     }
 
     [Fact]
