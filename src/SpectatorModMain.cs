@@ -302,8 +302,7 @@ namespace SpectatorMod
         {
             // Guards against an index left over from a longer list after a refresh.
             if (_players.Count == 0 || _currentPlayerIndex >= _players.Count) return;
-            var p = _players[_currentPlayerIndex];
-            _currentPlayer = p;
+            _currentPlayer = _players[_currentPlayerIndex];
         }
 
         private void CreateHud()
@@ -465,10 +464,9 @@ namespace SpectatorMod
 
         private void ApplyNoiseVisibility()
         {
-            bool showNoise = PrefNoiseEffect.Value;
             // Only hides the renderer, so the texture keeps updating and shows again without a
             // rebuild.
-            if (_noiseRenderer != null) _noiseRenderer.enabled = showNoise;
+            if (_noiseRenderer != null) _noiseRenderer.enabled = PrefNoiseEffect.Value;
         }
 
         private void ApplyNoiseAlpha()
