@@ -70,16 +70,16 @@ namespace SpectatorMod
             PrefIsEnabled = PrefCategory.CreateEntry("IsEnabled", true, "Enable Mod");
             PrefController = PrefCategory.CreateEntry("ControllerSide", ControllerSide.Left, "Controller Side");
             PrefNoiseEffect = PrefCategory.CreateEntry("NoiseEffect", true, "Noise Effect");
-            PrefNoiseAlpha = PrefCategory.CreateEntry<float>("NoiseAlpha", 0.16f, "Noise Alpha");
-            PrefHeadForward = PrefCategory.CreateEntry<float>("HeadForward", 0.14f, "Camera Forward Offset");
-            PrefHeadUp = PrefCategory.CreateEntry<float>("HeadUp", 0.10f, "Camera Up Offset");
+            PrefNoiseAlpha = PrefCategory.CreateEntry("NoiseAlpha", 0.16f, "Noise Alpha");
+            PrefHeadForward = PrefCategory.CreateEntry("HeadForward", 0.14f, "Camera Forward Offset");
+            PrefHeadUp = PrefCategory.CreateEntry("HeadUp", 0.10f, "Camera Up Offset");
         }
 
         private void SetupBoneMenu()
         {
             Page spectatorPage = Page.Root.CreatePage("Spectator Mod", Color.white);
 
-            spectatorPage.CreateBool("Mod Enabled", Color.green, PrefIsEnabled.Value, new System.Action<bool>((val) =>
+            spectatorPage.CreateBool("Mod Enabled", Color.green, PrefIsEnabled.Value, val =>
             {
                 PrefIsEnabled.Value = val;
                 // Each setting is written to file as soon as it changes, so it survives a restart.
@@ -87,39 +87,39 @@ namespace SpectatorMod
                 // Turning the mod off while spectating restores the normal view at once, because
                 // OnUpdate returns early while the mod is disabled.
                 if (!val && _isSpectating) StopSpectating();
-            }));
+            });
 
-            spectatorPage.CreateEnum("Controller Side", Color.white, PrefController.Value, new System.Action<System.Enum>((val) =>
+            spectatorPage.CreateEnum("Controller Side", Color.white, PrefController.Value, val =>
             {
                 PrefController.Value = (ControllerSide)val;
                 PrefCategory.SaveToFile();
-            }));
+            });
 
-            spectatorPage.CreateBool("Noise Effect", Color.cyan, PrefNoiseEffect.Value, new System.Action<bool>((val) =>
+            spectatorPage.CreateBool("Noise Effect", Color.cyan, PrefNoiseEffect.Value, val =>
             {
                 PrefNoiseEffect.Value = val;
                 PrefCategory.SaveToFile();
                 ApplyNoiseVisibility();
-            }));
+            });
 
-            spectatorPage.CreateFloat("Noise Alpha", Color.white, PrefNoiseAlpha.Value, 0.02f, 0.02f, 0.6f, new System.Action<float>((val) =>
+            spectatorPage.CreateFloat("Noise Alpha", Color.white, PrefNoiseAlpha.Value, 0.02f, 0.02f, 0.6f, val =>
             {
                 PrefNoiseAlpha.Value = val;
                 PrefCategory.SaveToFile();
                 ApplyNoiseAlpha();
-            }));
+            });
 
-            spectatorPage.CreateFloat("Camera Forward", Color.white, PrefHeadForward.Value, 0.01f, 0.0f, MAX_HOLD_TIME, new System.Action<float>((val) =>
+            spectatorPage.CreateFloat("Camera Forward", Color.white, PrefHeadForward.Value, 0.01f, 0.0f, MAX_HOLD_TIME, val =>
             {
                 PrefHeadForward.Value = val;
                 PrefCategory.SaveToFile();
-            }));
+            });
 
-            spectatorPage.CreateFloat("Camera Up", Color.white, PrefHeadUp.Value, 0.01f, 0.0f, MAX_HOLD_TIME, new System.Action<float>((val) =>
+            spectatorPage.CreateFloat("Camera Up", Color.white, PrefHeadUp.Value, 0.01f, 0.0f, MAX_HOLD_TIME, val =>
             {
                 PrefHeadUp.Value = val;
                 PrefCategory.SaveToFile();
-            }));
+            });
         }
 
         /// <summary>
