@@ -109,13 +109,13 @@ namespace SpectatorMod
                 ApplyNoiseAlpha();
             });
 
-            spectatorPage.CreateFloat("Camera Forward", Color.white, PrefHeadForward.Value, 0.01f, 0.0f, MAX_HOLD_TIME, val =>
+            spectatorPage.CreateFloat("Camera Forward", Color.white, PrefHeadForward.Value, 0.01f, 0.0f, 0.4f, val =>
             {
                 PrefHeadForward.Value = val;
                 PrefCategory.SaveToFile();
             });
 
-            spectatorPage.CreateFloat("Camera Up", Color.white, PrefHeadUp.Value, 0.01f, 0.0f, MAX_HOLD_TIME, val =>
+            spectatorPage.CreateFloat("Camera Up", Color.white, PrefHeadUp.Value, 0.01f, 0.0f, 0.4f, val =>
             {
                 PrefHeadUp.Value = val;
                 PrefCategory.SaveToFile();
